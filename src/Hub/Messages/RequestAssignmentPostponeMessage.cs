@@ -1,0 +1,9 @@
+using System;
+
+namespace Aldavo.Labs.Beehive.GroundControl.Hub.Messages;
+
+public class RequestAssignmentPostponeMessage
+{
+    public const string MethodName = "RequestAssignmentPostpone";
+    public Guid QueuedElementId { get; set; }
+}
