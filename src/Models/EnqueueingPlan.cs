@@ -39,7 +39,7 @@ public class EnqueueingPlan
 
         // ---- Estimating next run --------------------------------------------------------
         TimeSpan deltaFromStart = now - Instructions.FirstExecutionDate;
-        long missingFrequencies = (long)(deltaFromStart.TotalSeconds / Instructions.Frequency.TotalSeconds) + 1;
+        long missingFrequencies = (long)Math.Floor(deltaFromStart.TotalSeconds / Instructions.Frequency.TotalSeconds) + 1;
         DateTime nextExecutionDate = Instructions.FirstExecutionDate + TimeSpan.FromSeconds(Instructions.Frequency.TotalSeconds * missingFrequencies);
             
         return

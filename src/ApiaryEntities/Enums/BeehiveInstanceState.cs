@@ -1,0 +1,7 @@
+namespace Aldavo.Labs.Beehive.ApiaryEntities.Enums;
+
+public enum BeehiveInstanceState
+{
+    Disconnected,
+    Running
+}

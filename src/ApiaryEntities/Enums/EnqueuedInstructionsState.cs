@@ -1,0 +1,8 @@
+namespace Aldavo.Labs.Beehive.ApiaryEntities.Enums;
+
+public enum EnqueuedInstructionsState
+{
+    Enqueueing,
+    Assigned,
+    Running
+}
