@@ -102,42 +102,55 @@ public class BeehivePool
             && i.Tasks.Any(t => t.Source == source))).Where(i => IsConnected(i.ConnectionId));
 
     /// <summary>
-    /// Keyed by assembly name. HashSet is not thread-safe, so concurrent add and remove on one
-    /// assembly are not synchronized.
+    /// Keyed by assembly name. HashSet is not thread-safe, so every read and change of the sets
+    /// runs under a lock on the map.
     /// </summary>
     private static readonly ConcurrentDictionary<string, HashSet<BeehiveInstance>> ConnectedBeehives = new();
 
+    private static T Locked<T>(Func<T> action)
+    {
+        lock (ConnectedBeehives)
+        {
+            return action();
+        }
+    }
+
     private static async Task NotifyNoRunningBeehiveForAssemblyAsync(string assemblyName)
     {
-        // Check again there is still no connection
-        if (GetConnectionsList(assemblyName).Any())
+        // The check and the removal share the lock, so a reconnect cannot land in between.
+        lock (ConnectedBeehives)
         {
-            return;
-        }
-        // Only the caller that removes the key sends the card, so overlapping checks produce one
-        // notice.
-        if (!ConnectedBeehives.TryRemove(assemblyName, out _))
-        {
-            return;
+            // Check again there is still no connection; the lookup adds no key, so a check after the
+            // removal finds none to remove.
+            if (ConnectedBeehives.TryGetValue(assemblyName, out var connections) && connections.Any())
+            {
+                return;
+            }
+            // Only the caller that removes the key sends the card, so overlapping checks produce one
+            // notice.
+            if (!ConnectedBeehives.TryRemove(assemblyName, out _))
+            {
+                return;
+            }
         }
         await MicrosoftTeamsConnector.SendNoBeehiveInstanceForAssemblyCardAsync(assemblyName);
     }
 
     public static IEnumerable<BeehiveInstance> GetConnectedInstances()
-        => ConnectedBeehives.SelectMany(b => b.Value);
+        => Locked(() => ConnectedBeehives.SelectMany(b => b.Value).ToList());
 
     public static IEnumerable<BeehiveInstance> GetConnectedInstances(string assembly)
-        => GetConnectionsList(assembly);
+        => Locked(() => GetConnectionsList(assembly).ToList());
 
     public static bool IsConnected(string connectionId)
-        => ConnectedBeehives.Any(b => b.Value.Any(i => i.ConnectionId == connectionId));
+        => Locked(() => ConnectedBeehives.Any(b => b.Value.Any(i => i.ConnectionId == connectionId)));
     
     private static BeehiveInstance? GetConnection(string connectionId)
-        => ConnectedBeehives.SelectMany(d => d.Value)
-            .FirstOrDefault(v => v.ConnectionId == connectionId);
+        => Locked(() => ConnectedBeehives.SelectMany(d => d.Value)
+            .FirstOrDefault(v => v.ConnectionId == connectionId));
 
     private static bool AddBeehiveConnection(BeehiveInstance instance)
-        => GetConnectionsList(instance.Assembly).Add(instance);
+        => Locked(() => GetConnectionsList(instance.Assembly).Add(instance));
 
     private static BeehiveInstance? RemoveBeehiveConnection(string connectionId)
     {
@@ -156,7 +169,7 @@ public class BeehivePool
     }
 
     private static bool RemoveBeehiveConnection(BeehiveInstance instance)
-        => GetConnectionsList(instance.Assembly).Remove(instance);
+        => Locked(() => GetConnectionsList(instance.Assembly).Remove(instance));
 
     private static HashSet<BeehiveInstance> GetConnectionsList(string assemblyName)
         => ConnectedBeehives.GetOrAdd(assemblyName, _ => new HashSet<BeehiveInstance>());
