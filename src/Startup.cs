@@ -8,7 +8,6 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Aldavo.Labs.AspNetCore.Hub;
 using Aldavo.Labs.Beehive.ApiaryEntities;
 using Aldavo.Labs.Beehive.GroundControl.Configuration;
-using GroundControlConfiguration = Aldavo.Labs.Beehive.GroundControl.Configuration.GroundControlConfiguration;
 
 namespace Aldavo.Labs.Beehive.GroundControl;
 
